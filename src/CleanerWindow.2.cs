@@ -81,7 +81,7 @@ public sealed partial class CleanerWindow : UserControl
     /// including cancellation, propagates.
     /// </summary>
     static bool IsIo(Exception ex) => ex is IOException or UnauthorizedAccessException or System.Security.SecurityException;
-    static bool SafeDir(string path, bool requireFixed)
+    static bool SafeDir(string path, bool requireFixed = false)
     {
         if (string.IsNullOrWhiteSpace(path) || !Directory.Exists(path)) return false;
         var info = new DirectoryInfo(path);
