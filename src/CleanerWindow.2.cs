@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
 using System.Linq;
+using static LorsaDex.RegistryWindow;
 
 namespace LorsaDex;
 

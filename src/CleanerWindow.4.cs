@@ -7,6 +7,7 @@ using System.Security.Principal;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
+using static LorsaDex.RegistryWindow;
 
 namespace LorsaDex;
 
@@ -33,10 +34,22 @@ public sealed partial class CleanerWindow : UserControl
     /// </summary>
     private struct SHQUERYRBINFO { public int cbSize; public long i64Size; public long i64NumItems; }
     /// <summary>
-    /// Builds the row of quick buttons; each button opens an external tool, and nothing here
-    /// deletes files itself.
+    /// The configured OneDrive folders, for the OneDrive action and the OneDrive files tool.
     /// </summary>
-    private void Access()
+    private static string[] DetectOneDriveRoots()
+    {
+        // Each variable may be unset or point at a removed folder; only existing ones survive,
+        // and case-insensitive de-duplication drops a consumer or commercial variable that
+        // repeats the plain one.
+        return new[] { "OneDrive", "OneDriveConsumer", "OneDriveCommercial" }
+            .Select(Environment.GetEnvironmentVariable).OfType<string>().Where(Directory.Exists)
+            .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+    }
+    /// <summary>
+    /// Builds the row of quick buttons shown under the report actions; each button opens an
+    /// external tool, and nothing here deletes files itself.
+    /// </summary>
+    private WrapPanel Access()
     {
         var buttons = new WrapPanel();
         void Add(string label, string glyph, Action open)
@@ -56,14 +69,10 @@ public sealed partial class CleanerWindow : UserControl
         Add("Xbox games", "Glyphs/Icon_Gamepad.png", OpenXboxReview);
         Add("Installed apps", "Glyphs/Icon_List.png", () => OpenUri("ms-settings:appsfeatures"));
         Add("System files", "Glyphs/Icon_Gear.png", () => OpenUri("ms-settings:troubleshoot"));
+        return buttons;
         void OpenOneDriveTool()
         {
-            // Each variable may be unset or point at a removed folder; only existing ones survive,
-            // and case-insensitive de-duplication drops a consumer or commercial variable that
-            // repeats the plain one.
-            var folders = new[] { "OneDrive", "OneDriveConsumer", "OneDriveCommercial" }
-                .Select(Environment.GetEnvironmentVariable).OfType<string>().Where(Directory.Exists)
-                .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+            var folders = DetectOneDriveRoots();
             var win = new Window { Owner = Host, Title = "OneDrive · free local space", Width = 620, Height = 330, WindowStartupLocation = WindowStartupLocation.CenterOwner };
             var panel = new StackPanel { Margin = new Thickness(16) };
             win.Content = panel;

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using static LorsaDex.RegistryWindow;
 
 namespace LorsaDex
 {
@@ -56,6 +57,7 @@ namespace LorsaDex
             scan.Content = LabeledIcon("\uE721", "Analyze"); clean.Content = LabeledIcon("\uE74D", "Clean selected");
             foreach (var b in new[] { scan, clean, cancel }) { b.Margin = new Thickness(0, 2, 6, 4); b.Padding = new Thickness(10, 5, 10, 5); actions.Children.Add(b); }
             actions.Children.Add(repSelectStd); actions.Children.Add(repUnselectAll);
+            summary.Children.Add(Access());
             scan.Background = Paint("#1459CC"); scan.Foreground = Paint("#FFFFFF"); clean.Background = Paint("#06745C"); clean.Foreground = Paint("#FFFFFF");
             var summaryPanel = Card(summary, "#FFFFFF"); DockPanel.SetDock(summaryPanel, Dock.Top); right.Children.Add(summaryPanel);
             var reportList = new StackPanel();
@@ -166,6 +168,7 @@ namespace LorsaDex
             // While cleaning runs, totals aren't recomputed, so the displayed figures and button
             // states stay as they were when cleaning began.
             if (cleaningInProgress) return;
+            foreach (var refresh in selectionFeedback) refresh();
             var selected = results.Where(x => x.box.IsChecked == true).ToArray();
             var selectedBytes = selected.Sum(x => x.item.Bytes);
             var foundBytes = results.Sum(x => x.item.Bytes);

@@ -10,6 +10,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
+using static LorsaDex.RegistryWindow;
 
 namespace LorsaDex;
 

@@ -11,6 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 
 namespace LorsaDex;
@@ -36,32 +37,34 @@ public sealed class RegistryWindow : UserControl
 
     private Window Host => Window.GetWindow(this) ?? throw new InvalidOperationException("Registry tab is not attached to the main window.");
 
-    private static Brush Paint(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;
+    internal static Brush Paint(string hex) => (Brush)new BrushConverter().ConvertFromString(hex)!;
 
-    private static TextBlock Caption(string text, double size = 13) => new()
+    internal static TextBlock Caption(string text, double size = 13) => new()
     {
         Text = text, FontSize = size, TextWrapping = TextWrapping.Wrap,
         Margin = new Thickness(0,3,0,6)
     };
 
-    private static Border Card(UIElement content, string color = "#FFFFFF") => new()
+    internal static Border Card(UIElement content, string color = "#FFFFFF") => new()
     {
         Child = content, Background = Paint(color), BorderBrush = Paint("#DEE6EE"),
         BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
         Padding = new Thickness(12), Margin = new Thickness(0,0,0,8)
     };
 
-    private static Expander Section(object name, UIElement content, bool expanded = false) => new()
+    internal static Expander Section(object name, UIElement content, bool expanded = false) => new()
     {
         Header = name, Content = content, IsExpanded = expanded,
         Padding = new Thickness(5), Margin = new Thickness(0,2,0,2)
     };
 
-    private static StackPanel LabeledIcon(string glyph, string text) => new()
+    internal static StackPanel LabeledIcon(string glyph, string text) => new()
     {
         Orientation = Orientation.Horizontal,
         Children =
         {
+            // A Glyphs/*.png path shows that bundled image; any other text is a Segoe MDL2 glyph.
+            glyph.EndsWith(".png", StringComparison.OrdinalIgnoreCase) ? new Image { Source = new BitmapImage(new Uri("pack://application:,,,/" + glyph)), Width = 16, Height = 16, Margin = new Thickness(0,0,8,0), VerticalAlignment = VerticalAlignment.Center } :
             new TextBlock { Text = glyph, FontFamily = new FontFamily("Segoe MDL2 Assets"), Margin = new Thickness(0,0,8,0), VerticalAlignment = VerticalAlignment.Center },
             new TextBlock { Text = text, VerticalAlignment = VerticalAlignment.Center }
         }
