@@ -208,8 +208,9 @@ public sealed partial class CleanerWindow : UserControl
                 // Zero-byte items are shown as "Action", which covers action rows that carry no
                 // size.
                 var sizeText = item.Bytes > 0 ? FormatSize(item.Bytes) : "Action";
-                // Action items have no path, so the rule name is shown instead.
-                var label = item.Path is null ? $"{r.Name} ({sizeText})" : $"{item.Path} ({sizeText})";
+                // Action items have no path, so their rule's name is shown instead; a game or a
+                // OneDrive folder carries its own name there.
+                var label = item.Path is null ? $"{item.Rule.Name} ({sizeText})" : $"{item.Path} ({sizeText})";
                 var box = new CheckBox { Content = new TextBlock { Text = label, TextWrapping = TextWrapping.Wrap }, IsChecked = item.DefaultChecked, Margin = new Thickness(0, 2, 0, 2) };
                 box.Checked += (_, _) => { if (!bulkUpdating) UpdateTotals(); }; box.Unchecked += (_, _) => { if (!bulkUpdating) UpdateTotals(); }; body.Children.Add(box); results.Add((item, box));
             }

@@ -93,6 +93,21 @@ public sealed partial class CleanerWindow : UserControl
         } };
     }
 
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern int SHQueryRecycleBin(string? rootPath, ref SHQUERYRBINFO info);
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern int SHEmptyRecycleBin(nint window, string? rootPath, uint flags);
+
+    [DllImport("shell32.dll", CharSet = CharSet.Unicode)]
+    private static extern int SHFileOperation(ref SHFILEOPSTRUCT operation);
+
+    [DllImport("shell32.dll")]
+    private static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid folder, uint flags, nint token, out nint path);
+
+    // FOLDERID_Downloads: the user's Downloads folder, wherever it has been moved.
+    private static readonly Guid FolderDownloads = new("374DE290-123F-4565-9164-39C4925E467B");
+
     private static (long Count, long Bytes) QueryRecycleBin()
     {
         SHQUERYRBINFO info = new() { cbSize = Marshal.SizeOf<SHQUERYRBINFO>() };
@@ -294,8 +309,9 @@ public sealed partial class CleanerWindow : UserControl
         if (!SafeDir(download, true) || string.Equals(download.TrimEnd('\\'), System.IO.Path.GetPathRoot(download)?.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             throw new IOException("Downloads is not an accessible local folder.");
         // Rules are created with empty Roots. The real Downloads folder is resolved only when the
-        // rule is selected, so a moved Downloads folder is picked up at analysis time.
-        selected.Add(rule with { Roots = () => Fixed(download), Pattern = DownloadTypes[index].Pattern });
+        // rule is selected, so a moved Downloads folder is picked up at analysis time; only its
+        // top level is scanned.
+        selected.Add(rule with { Roots = () => Fixed(download), Pattern = DownloadTypes[index].Pattern, Deep = false });
         return true;
     }
 
