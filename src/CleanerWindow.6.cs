@@ -61,8 +61,7 @@ public sealed partial class CleanerWindow : UserControl
                 else
                 {
                     var selected = new List<Rule>();
-                    if (!AddCoverageRules(selected, rule)) selected.Add(Resolve(rule));
-                    var resolved = selected[0];
+                    var resolved = AddCoverageRules(selected, rule) ? selected[0] : Resolve(rule);
                     var (items, errors, capped) = await Task.Run(() => (ScanRule(resolved, seen, token, out var errors, out var capped), errors, capped), token);
                     var notes = new List<string>();
                     if (capped) notes.Add("Only the first 2,000 matching files are listed; analyze again after cleaning to see more.");
@@ -85,12 +84,11 @@ public sealed partial class CleanerWindow : UserControl
     private Rule Resolve(Rule rule)
     {
         // The text boxes are read here, on the UI thread, before the scan moves off it.
-        var downloads = GetDownloads();
         var custom = folder.Text.Trim();
         return rule.Name switch
         {
-            "Old files in Downloads (90+ days)" or "Large files in Downloads (100+ MiB)" => rule with { Roots = () => Fixed(downloads), Deep = false },
-            "Downloads — custom extensions" => rule with { Roots = () => Fixed(downloads), Pattern = ParseExtensions(extensions.Text), Deep = false },
+            "Old files in Downloads (90+ days)" or "Large files in Downloads (100+ MiB)" => rule with { Roots = () => Fixed(GetDownloads()), Deep = false },
+            "Downloads — custom extensions" => rule with { Roots = () => Fixed(GetDownloads()), Pattern = ParseExtensions(extensions.Text), Deep = false },
             "Custom folder rule" => rule with { Roots = () => Fixed(custom), Pattern = ParseExtensions(customExt.Text), Deep = false },
             _ => rule
         };
