@@ -64,7 +64,7 @@ public sealed class RegistryAudit:Window
     { using var root=RegistryKey.OpenBaseKey(hive,view); var prefix=hive==RegistryHive.CurrentUser?"HKCU":"HKLM";
       // checkedCount grows for every value read, including absent or unparsable ones, so it can
       // exceed the findings considered.
-      void Check(RegistryKey key,string name,string cat,bool expand){string? r=key.GetValue(name) as string;string? t=r==null?null:cat=="Uninstaller executable"?CommandPath(r,expand):ExactPath(r,expand);checkedCount++;if(t!=null&&!Directory.Exists(t)&&!File.Exists(t)){var item=new Finding(cat,$"{prefix}\\{key.Name[(key.Name.IndexOf('\\')+1)..]}",name.Length==0?"default":name,t);if(!found.TryGetValue(item,out var v))found[item]=v=[];v.Add(view);}}
+      void Check(RegistryKey key,string name,string cat,bool expand){string? r=key.GetValue(name) as string;string? t=r==null?null:cat is "Uninstaller executable" or "Run" or "RunOnce"?CommandPath(r,expand):ExactPath(r,expand);checkedCount++;if(t!=null&&!Directory.Exists(t)&&!File.Exists(t)){var item=new Finding(cat,$"{prefix}\\{key.Name[(key.Name.IndexOf('\\')+1)..]}",name.Length==0?"default":name,t);if(!found.TryGetValue(item,out var v))found[item]=v=[];v.Add(view);}}
       foreach(var sub in new[]{"Run","RunOnce","App Paths","Uninstall"}) try{using var parent=root.OpenSubKey(Cv+sub);if(parent==null)continue;
         if(sub is "Run" or "RunOnce")foreach(var name in parent.GetValueNames())Check(parent,name,sub,true);
         else foreach(var name in parent.GetSubKeyNames())try{using var key=parent.OpenSubKey(name);if(key==null)continue;

@@ -401,9 +401,9 @@ public sealed class RegistryWindow : UserControl
 
     private static void ExportBackup(RegFinding[] items, string backupPath, CancellationToken token)
     {
-        // Each registry key becomes its own section in the saved .reg file,
-        // so you can see exactly which backed-up keys an entry belongs to.
-        var sections = items.Select(i => i.FullKeyPath).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
+        // Each registry key, in the view it was scanned from, becomes its own section in the saved
+        // .reg file, so you can see exactly which backed-up keys an entry belongs to.
+        var sections = items.DistinctBy(i => i.View + "|" + i.FullKeyPath, StringComparer.OrdinalIgnoreCase).Select(i => (i.FullKeyPath, i.View)).ToArray();
 
         var backup = new StringBuilder();
         backup.AppendLine("Windows Registry Editor Version 5.00");
@@ -414,7 +414,7 @@ public sealed class RegistryWindow : UserControl
         try
         {
             int partIndex = 0;
-            foreach (var fullKey in sections)
+            foreach (var (fullKey, view) in sections)
             {
                 token.ThrowIfCancellationRequested();
                 var partialPath = Path.Combine(tempScratch, $"part_{partIndex++}.reg");
@@ -428,6 +428,9 @@ public sealed class RegistryWindow : UserControl
                 psi.ArgumentList.Add(fullKey);
                 psi.ArgumentList.Add(partialPath);
                 psi.ArgumentList.Add("/y");
+                // reg.exe reads its own view unless told, so a 32-bit (WOW6432Node) finding is
+                // exported from the same key that is then deleted.
+                if (view != RegistryView.Default) psi.ArgumentList.Add(view == RegistryView.Registry32 ? "/reg:32" : "/reg:64");
 
                 using var proc = Process.Start(psi) ?? throw new IOException("Could not start reg.exe for backup.");
                 // A timeout, a non-zero exit code or a missing part file aborts the whole run
