@@ -205,9 +205,9 @@ public sealed partial class CleanerWindow : UserControl
         {
             foreach (var item in items)
             {
-                // Zero-byte items are shown as "Action", which covers action rows that carry no
-                // size.
-                var sizeText = item.Bytes > 0 ? FormatSize(item.Bytes) : "Action";
+                // Path-less zero-byte items are shown as "Action", which covers action rows that
+                // carry no size; an empty file still shows its size.
+                var sizeText = item.Path is not null || item.Bytes > 0 ? FormatSize(item.Bytes) : "Action";
                 // Action items have no path, so their rule's name is shown instead; a game or a
                 // OneDrive folder carries its own name there.
                 var label = item.Path is null ? $"{item.Rule.Name} ({sizeText})" : $"{item.Path} ({sizeText})";
