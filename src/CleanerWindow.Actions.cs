@@ -89,7 +89,7 @@ public sealed partial class CleanerWindow : UserControl
         var badge = new Border { Background = Paint("#EDF3F8"), CornerRadius = new CornerRadius(4), Width = 24, Height = 19, Margin = new(0, 0, 7, 0), Child = new TextBlock { Text = marker.Item1, Foreground = Paint(marker.Item2), FontSize = 8, FontWeight = FontWeights.SemiBold, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } };
         return new StackPanel { Orientation = Orientation.Horizontal, Children = {
             badge,
-            new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap, MaxWidth = 205, VerticalAlignment = VerticalAlignment.Center, Foreground = Paint(r.Bau ? "#183047" : "#875216") }
+            new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap, MaxWidth = 205, VerticalAlignment = VerticalAlignment.Center, Foreground = Paint(r.Standard ? "#183047" : "#875216") }
         } };
     }
 

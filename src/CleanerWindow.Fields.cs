@@ -128,7 +128,7 @@ public sealed partial class CleanerWindow : UserControl
     /// </summary>
     private UIElement AppRuleBadge(Rule r, string title)
     {
-        var text = new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap, MaxWidth = 205, VerticalAlignment = VerticalAlignment.Center, Foreground = Paint(r.Bau ? "#183047" : "#875216") };
+        var text = new TextBlock { Text = title, TextWrapping = TextWrapping.Wrap, MaxWidth = 205, VerticalAlignment = VerticalAlignment.Center, Foreground = Paint(r.Standard ? "#183047" : "#875216") };
         var icon = CleanupBrandIcon.Get(r.Name, r.Process);
         return icon is null ? text : new StackPanel { Orientation = Orientation.Horizontal, Children = { icon, text } };
     }

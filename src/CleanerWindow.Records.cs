@@ -7,10 +7,10 @@ namespace LorsaDex;
 public sealed partial class CleanerWindow : UserControl
 {
 	/// <summary>
-	/// One cleanup rule; Roots yields the folders searched, Pattern filters file names, Hours is an
-	/// age in hours, Deep presumably means subfolders.
+	/// One cleanup rule; Standard rules are ticked by default, Roots yields the folders searched,
+	/// Pattern filters file names, Hours is an age in hours, Deep means subfolders are searched too.
 	/// </summary>
-	private record Rule(int Group, string Name, bool Bau, string Impact, Func<IEnumerable<string>> Roots, string Pattern = "*", int Hours = 0, bool Deep = true, string? Process = null, bool Hidden = false, string? Action = null);
+	private record Rule(int Group, string Name, bool Standard, string Impact, Func<IEnumerable<string>> Roots, string Pattern = "*", int Hours = 0, bool Deep = true, string? Process = null, bool Hidden = false, string? Action = null);
 	/// <summary>
 	/// One found entry, tied to the Rule that produced it, with size in bytes and timestamps.
 	/// </summary>

@@ -81,15 +81,15 @@ namespace LorsaDex
                 if (card.Child is Expander sectionExpander)
                     ShowSelectionFeedback(sectionExpander, sectionIndex++);
             var unavailable = new StackPanel(); var unavailableCard = Card(Section("Unavailable on this PC", unavailable, true), "#F7F9FC");
-            // Standard rules are listed first in every group, since the sort key is Bau
+            // Standard rules are listed first in every group, since the sort key is Standard
             // descending.
-            foreach (var r in Catalog().Concat(WaveOneRules()).Concat(WaveTwoRules()).OrderByDescending(r => r.Bau))
+            foreach (var r in Catalog().Concat(WaveOneRules()).Concat(WaveTwoRules()).OrderByDescending(r => r.Standard))
             {
                 var reason = Unavailable(r);
                 // An unavailable rule is shown disabled and unchecked in its own card and is never
                 // added to rules, so the bulk buttons and analysis skip it.
-                var cb = new CheckBox { IsChecked = reason is null && r.Bau, IsEnabled = reason is null, Margin = new Thickness(1, 4, 1, 4), Background = Brushes.Transparent };
-                cb.Content = WaveOneIcon(r, r.Bau ? r.Name : "Advanced · " + r.Name) ?? AppRuleBadge(r, r.Bau ? r.Name : "Advanced · " + r.Name);
+                var cb = new CheckBox { IsChecked = reason is null && r.Standard, IsEnabled = reason is null, Margin = new Thickness(1, 4, 1, 4), Background = Brushes.Transparent };
+                cb.Content = WaveOneIcon(r, r.Standard ? r.Name : "Advanced · " + r.Name) ?? AppRuleBadge(r, r.Standard ? r.Name : "Advanced · " + r.Name);
                 QuickTip(cb, reason is null ? r.Impact : reason + " " + r.Impact);
                 if (reason is not null) { unavailable.Children.Add(cb); continue; }
                 choices[r.Group].Children.Add(cb); rules.Add((r, cb));
@@ -97,7 +97,7 @@ namespace LorsaDex
                 // needs an explicit Yes, and the default button is No. Setting IsChecked back to
                 // false raises Unchecked, which invalidates the report anyway. The bulkUpdating
                 // guard keeps the bulk buttons from prompting once per advanced rule.
-                cb.Checked += (_, _) => { if (bulkUpdating) return; if (!r.Bau && MessageBox.Show(Host, r.Impact + "\n\nInclude this option in analysis? Nothing is deleted yet.", r.Name, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) { cb.IsChecked = false; return; } InvalidateReport(); };
+                cb.Checked += (_, _) => { if (bulkUpdating) return; if (!r.Standard && MessageBox.Show(Host, r.Impact + "\n\nInclude this option in analysis? Nothing is deleted yet.", r.Name, MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) { cb.IsChecked = false; return; } InvalidateReport(); };
                 cb.Unchecked += (_, _) => { if (!bulkUpdating) InvalidateReport(); };
             }
             // The unavailable card is only added when at least one rule landed in it.
@@ -111,7 +111,7 @@ namespace LorsaDex
                 // report is then cleared once instead of per box.
                 bulkUpdating = true;
                 try {
-                    foreach (var (rule, box) in rules) box.IsChecked = rule.Bau;
+                    foreach (var (rule, box) in rules) box.IsChecked = rule.Standard;
                 } finally {
                     bulkUpdating = false;
                 }
@@ -134,7 +134,7 @@ namespace LorsaDex
                     // The report's standard selection leaves out recycle-bin, OneDrive and games
                     // actions even when the rule is standard, so those are only cleaned when the
                     // user ticks them one by one.
-                    foreach (var (item, box) in results) box.IsChecked = item.Rule.Bau && item.Rule.Action is not "bin" and not "onedrive" and not "games";
+                    foreach (var (item, box) in results) box.IsChecked = item.Rule.Standard && item.Rule.Action is not "bin" and not "onedrive" and not "games";
                 } finally {
                     bulkUpdating = false;
                 }
