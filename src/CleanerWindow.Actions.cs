@@ -47,7 +47,7 @@ public sealed partial class CleanerWindow : UserControl
                 yield return System.IO.Path.Combine(pkg, rel);
     }
 
-    private IEnumerable<Rule> WaveOneRules()
+    private IEnumerable<Rule> LogAndCacheRules()
     {
         // Arguments in order are category, name, default-on, impact text, root provider,
         // '|'-separated patterns, minimum age in hours and a process name where present. 720 h is
@@ -70,9 +70,9 @@ public sealed partial class CleanerWindow : UserControl
         yield return new(3, "Clipchamp — GPU cache", true, "Rebuildable graphics cache only, not projects or offline media. Both file dates must be at least 2 days old. Default location only.", () => One(Local, @"Packages\Clipchamp.Clipchamp_yxz26nhyzhsrt\LocalCache\Microsoft\EdgeWebView\Default\GPUCache"), "*", 48, true, "Clipchamp");
     }
 
-    private UIElement? WaveOneIcon(Rule r, string title)
+    private UIElement? CategoryBadge(Rule r, string title)
     {
-        // The keys must match the rule names in WaveOneRules character for character, including
+        // The keys must match the rule names in LogAndCacheRules character for character, including
         // the em dash. A renamed rule falls through to the empty marker and gets no badge.
         var marker = r.Name switch
         {
@@ -258,7 +258,7 @@ public sealed partial class CleanerWindow : UserControl
         }
         else if (i.Rule.Action is "reg_runmru" or "reg_regedit" or "reg_rdp")
         {
-            ExecuteWaveTwoAction(i.Rule.Action);
+            ClearRegistryHistory(i.Rule.Action);
         }
         else if (i.Rule.Action == "dns")
         {

@@ -123,7 +123,7 @@ public sealed partial class CleanerWindow : UserControl
     }
 
     /// <summary>
-    /// The option's content when WaveOneIcon has no badge for it: the app's icon beside the
+    /// The option's content when CategoryBadge has no badge for it: the app's icon beside the
     /// title, or the title alone.
     /// </summary>
     private UIElement AppRuleBadge(Rule r, string title)

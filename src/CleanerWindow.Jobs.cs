@@ -187,7 +187,7 @@ public sealed partial class CleanerWindow : UserControl
             throw new IOException($"attrib exited with code {process.ExitCode} for {root}. {(await errors).Trim()}");
     }
 
-    private static IEnumerable<Rule> WaveTwoRules()
+    private static IEnumerable<Rule> RegistryHistoryRules()
     {
         // Registry actions have no roots; each removes a history from the current user's
         // registry.
@@ -196,7 +196,7 @@ public sealed partial class CleanerWindow : UserControl
         yield return new(1, "Remote Desktop connection history", false, "Removes the recent computers and user name hints of Remote Desktop Connection; saved .rdp files and credentials are kept.", () => [], "*", 0, true, Action: "reg_rdp");
     }
 
-    private static void ExecuteWaveTwoAction(string action)
+    private static void ClearRegistryHistory(string action)
     {
         const string client = @"Software\Microsoft\Terminal Server Client";
         switch (action)

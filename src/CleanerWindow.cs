@@ -83,13 +83,13 @@ namespace LorsaDex
             var unavailable = new StackPanel(); var unavailableCard = Card(Section("Unavailable on this PC", unavailable, true), "#F7F9FC");
             // Standard rules are listed first in every group, since the sort key is Standard
             // descending.
-            foreach (var r in Catalog().Concat(WaveOneRules()).Concat(WaveTwoRules()).OrderByDescending(r => r.Standard))
+            foreach (var r in Catalog().Concat(LogAndCacheRules()).Concat(RegistryHistoryRules()).OrderByDescending(r => r.Standard))
             {
                 var reason = Unavailable(r);
                 // An unavailable rule is shown disabled and unchecked in its own card and is never
                 // added to rules, so the bulk buttons and analysis skip it.
                 var cb = new CheckBox { IsChecked = reason is null && r.Standard, IsEnabled = reason is null, Margin = new Thickness(1, 4, 1, 4), Background = Brushes.Transparent };
-                cb.Content = WaveOneIcon(r, r.Standard ? r.Name : "Advanced · " + r.Name) ?? AppRuleBadge(r, r.Standard ? r.Name : "Advanced · " + r.Name);
+                cb.Content = CategoryBadge(r, r.Standard ? r.Name : "Advanced · " + r.Name) ?? AppRuleBadge(r, r.Standard ? r.Name : "Advanced · " + r.Name);
                 QuickTip(cb, reason is null ? r.Impact : reason + " " + r.Impact);
                 if (reason is not null) { unavailable.Children.Add(cb); continue; }
                 choices[r.Group].Children.Add(cb); rules.Add((r, cb));
