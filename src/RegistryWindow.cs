@@ -120,16 +120,16 @@ public sealed class RegistryWindow : UserControl
         buttonRow.Children.Add(repairBtn);
         buttonRow.Children.Add(selectSafeBtn);
         buttonRow.Children.Add(unselectAllBtn);
-        var canvar = Card(topPanel);
-        DockPanel.SetDock(canvar, Dock.Top);
-        mainPanel.Children.Add(canvar);
+        var summaryCard = Card(topPanel);
+        DockPanel.SetDock(summaryCard, Dock.Top);
+        mainPanel.Children.Add(summaryCard);
 
-        var canvas = new DockPanel();
+        var reportArea = new DockPanel();
         var reportHeader = Caption("Registry findings", 15);
         DockPanel.SetDock(reportHeader, Dock.Top);
-        canvas.Children.Add(reportHeader);
-        canvas.Children.Add(new ScrollViewer { Content = reportPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
-        mainPanel.Children.Add(canvas);
+        reportArea.Children.Add(reportHeader);
+        reportArea.Children.Add(new ScrollViewer { Content = reportPanel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
+        mainPanel.Children.Add(reportArea);
 
         scanBtn.Click += async (_,_) => await ScanAsync();
         repairBtn.Click += async (_,_) => await BackupAndRemoveAsync();
@@ -189,7 +189,7 @@ public sealed class RegistryWindow : UserControl
                 UpdateTotals();
             }
         }
-        finally { cts?.Dispose(); }
+        finally { cts.Dispose(); }
     }
 
     private async Task ScanAsync()
