@@ -2,12 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Enumeration;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Interop;
 using System.Windows.Media;
 using Microsoft.Win32;
 using static LorsaDex.RegistryWindow;
@@ -28,23 +31,23 @@ public sealed partial class CleanerWindow : UserControl
                 .Select(d => d.Name)
                 .ToArray();
         }
-        catch { return [System.IO.Path.GetPathRoot(Win) ?? "C:\\"]; }
+        catch { return [Path.GetPathRoot(Win) ?? "C:\\"]; }
     }
 
     private static IEnumerable<string> PackageDirs(string prefix, params string[] relPaths)
     {
-        var packages = System.IO.Path.Combine(Local, "Packages");
+        var packages = Path.Combine(Local, "Packages");
         // This is an iterator, so the existence check and the enumeration run only when the caller
         // enumerates. Errors opening Packages end the sequence empty.
-        if (!System.IO.Directory.Exists(packages)) yield break;
+        if (!Directory.Exists(packages)) yield break;
         IEnumerable<string> found;
         // Only the directory listing is guarded. A try block cannot contain a yield return, so the
         // paths are produced after it.
-        try { found = System.IO.Directory.EnumerateDirectories(packages, prefix + "*"); }
+        try { found = Directory.EnumerateDirectories(packages, prefix + "*"); }
         catch { yield break; }
         foreach (var pkg in found)
             foreach (var rel in relPaths)
-                yield return System.IO.Path.Combine(pkg, rel);
+                yield return Path.Combine(pkg, rel);
     }
 
     private IEnumerable<Rule> LogAndCacheRules()
@@ -57,8 +60,8 @@ public sealed partial class CleanerWindow : UserControl
         yield return new(4, "Windows setup — rollback logs", false, "Windows rollback troubleshooting logs. Both file dates must be at least 30 days old. Default location only.", () => One(Win, @"Panther\NewOs\Rollback"), "setupact.log|setuperr.log", 720, false, null);
         yield return new(4, "Windows servicing — archived CBS logs", true, "Archived component servicing diagnostics; not the active CBS log. Both file dates must be at least 30 days old. Default location only.", () => One(Win, @"Logs\CBS"), "CbsPersist_*.cab|CbsPersist_*.log", 720, false, null);
         yield return new(4, "Windows servicing — DISM backup log", true, "Previous DISM diagnostics; not the active DISM log. Both file dates must be at least 30 days old. Default location only.", () => One(Win, @"Logs\DISM"), "dism.log.bak", 720, false, null);
-        yield return new(4, "IIS — site access logs", false, "May be needed for audits, troubleshooting or retention; confirm your policy. Both file dates must be at least 30 days old. Default location only.", () => One(System.IO.Path.GetPathRoot(Win) ?? "", @"inetpub\logs\LogFiles"), "u_ex*.log", 720, true, null);
-        yield return new(4, "IIS — failed request traces", false, "May be needed to diagnose server errors; confirm your retention policy. Both file dates must be at least 30 days old. Default location only.", () => One(System.IO.Path.GetPathRoot(Win) ?? "", @"inetpub\logs\FailedReqLogFiles"), "fr*.xml", 720, true, null);
+        yield return new(4, "IIS — site access logs", false, "May be needed for audits, troubleshooting or retention; confirm your policy. Both file dates must be at least 30 days old. Default location only.", () => One(Path.GetPathRoot(Win) ?? "", @"inetpub\logs\LogFiles"), "u_ex*.log", 720, true, null);
+        yield return new(4, "IIS — failed request traces", false, "May be needed to diagnose server errors; confirm your retention policy. Both file dates must be at least 30 days old. Default location only.", () => One(Path.GetPathRoot(Win) ?? "", @"inetpub\logs\FailedReqLogFiles"), "fr*.xml", 720, true, null);
         yield return new(4, "Node.js — npm debug logs", true, "Old npm diagnostic logs, not dependencies or projects. Both file dates must be at least 14 days old. Default location only.", () => One(Local, @"npm-cache\_logs"), "*-debug-*.log", 336, false, null);
         yield return new(4, "Ollama — rotated server logs", true, "Previous Ollama server diagnostics, not model weights or active logs. Both file dates must be at least 14 days old. Default location only.", () => One(Local, "Ollama"), "server-*.log", 336, false, "ollama");
         yield return new(4, "Ollama — rotated app logs", true, "Previous Ollama app diagnostics, not chat data or active logs. Both file dates must be at least 14 days old. Default location only.", () => One(Local, "Ollama"), "app-*.log", 336, false, "ollama app");
@@ -126,7 +129,7 @@ public sealed partial class CleanerWindow : UserControl
             try { return Marshal.PtrToStringUni(pointer) ?? ""; }
             finally { Marshal.FreeCoTaskMem(pointer); }
         }
-        return System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
     }
 
     private static List<GameStorageRow> ReadGameStorage(CancellationToken token)
@@ -134,16 +137,16 @@ public sealed partial class CleanerWindow : UserControl
         var rows = new List<GameStorageRow>();
         var seenSteam = new HashSet<string>();
         string? steamPath;
-        using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")) steamPath = key?.GetValue("SteamPath") as string;
+        using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Valve\Steam")) steamPath = key?.GetValue("SteamPath") as string;
         var libraries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         if (!string.IsNullOrWhiteSpace(steamPath) && Directory.Exists(steamPath))
         {
             libraries.Add(steamPath);
-            var foldersFile = System.IO.Path.Combine(steamPath, "steamapps", "libraryfolders.vdf");
+            var foldersFile = Path.Combine(steamPath, "steamapps", "libraryfolders.vdf");
             try
             {
                 if (File.Exists(foldersFile))
-                    foreach (System.Text.RegularExpressions.Match match in System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(foldersFile), @"""path""\s+""([^""]+)"""))
+                    foreach (Match match in Regex.Matches(File.ReadAllText(foldersFile), @"""path""\s+""([^""]+)"""))
                     {
                         // libraryfolders.vdf stores backslashes escaped as doubled backslashes.
                         // They are collapsed here before the path is checked.
@@ -151,14 +154,14 @@ public sealed partial class CleanerWindow : UserControl
                         // Relative or missing library paths are ignored. libraries compares
                         // without regard to case, so the main Steam folder listed again in the
                         // file is not added twice.
-                        if (System.IO.Path.IsPathFullyQualified(library) && Directory.Exists(library)) libraries.Add(library);
+                        if (Path.IsPathFullyQualified(library) && Directory.Exists(library)) libraries.Add(library);
                     }
             }
             catch (Exception ex) when (IsIo(ex)) { }
         }
         foreach (var library in libraries)
         {
-            var steamapps = System.IO.Path.Combine(library, "steamapps");
+            var steamapps = Path.Combine(library, "steamapps");
             try
             {
                 foreach (var manifest in Directory.EnumerateFiles(steamapps, "appmanifest_*.acf"))
@@ -167,7 +170,7 @@ public sealed partial class CleanerWindow : UserControl
                     try
                     {
                         var text = File.ReadAllText(manifest);
-                        string Get(string key) => System.Text.RegularExpressions.Regex.Match(text, "\"" + key + "\"\\s+\"([^\"]*)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase).Groups[1].Value;
+                        string Get(string key) => Regex.Match(text, "\"" + key + "\"\\s+\"([^\"]*)\"", RegexOptions.IgnoreCase).Groups[1].Value;
                         var appId = Get("appid");
                         var name = Get("name");
                         // Manifests without a numeric non-zero appid or a name are skipped.
@@ -186,7 +189,7 @@ public sealed partial class CleanerWindow : UserControl
         }
 
         var seenRegistry = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        string[] roots = [@"Software\Microsoft\Windows\CurrentVersion\Uninstall"];
+        const string uninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall";
         // All four hive and view pairs are read because 32-bit and 64-bit installers register
         // under separate views. seenRegistry removes entries that appear in more than one view.
         foreach (var hive in new[] { RegistryHive.CurrentUser, RegistryHive.LocalMachine })
@@ -195,7 +198,7 @@ public sealed partial class CleanerWindow : UserControl
                 try
                 {
                     using var baseKey = RegistryKey.OpenBaseKey(hive, view);
-                    using var uninstall = baseKey.OpenSubKey(roots[0]);
+                    using var uninstall = baseKey.OpenSubKey(uninstallKey);
                     if (uninstall is null) continue;
                     foreach (var subName in uninstall.GetSubKeyNames())
                     {
@@ -234,7 +237,7 @@ public sealed partial class CleanerWindow : UserControl
             // Flags 7 suppress the confirmation dialog, the progress UI and the sound. 0x8000FFFF
             // is accepted as success because the shell returns it when the bin is already empty,
             // so an empty bin is not reported as a failure.
-            var result = SHEmptyRecycleBin(new System.Windows.Interop.WindowInteropHelper(Host).Handle, null, 7);
+            var result = SHEmptyRecycleBin(new WindowInteropHelper(Host).Handle, null, 7);
             if (result != 0 && result != unchecked((int)0x8000FFFF))
                 throw new IOException($"Windows returned 0x{result:X8} while emptying the Recycle Bin.");
             binSummary = "Recycle Bin emptied.";
@@ -262,7 +265,7 @@ public sealed partial class CleanerWindow : UserControl
         }
         else if (i.Rule.Action == "dns")
         {
-            var start = new ProcessStartInfo(System.IO.Path.Combine(Environment.SystemDirectory, "ipconfig.exe"), "/flushdns") { UseShellExecute = false, CreateNoWindow = true };
+            var start = new ProcessStartInfo(Path.Combine(Environment.SystemDirectory, "ipconfig.exe"), "/flushdns") { UseShellExecute = false, CreateNoWindow = true };
             // ipconfig is started from the system directory by full path, so a different
             // ipconfig.exe found on PATH is not run.
             using var process = Process.Start(start) ?? throw new IOException("Could not start ipconfig.");
@@ -306,7 +309,7 @@ public sealed partial class CleanerWindow : UserControl
         var download = GetDownloads();
         // This refuses a Downloads path that is a drive root, such as "D:\". Scanning a whole
         // drive as Downloads would widen the deletion scope past the user's folder.
-        if (!SafeDir(download, true) || string.Equals(download.TrimEnd('\\'), System.IO.Path.GetPathRoot(download)?.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+        if (!SafeDir(download, true) || string.Equals(download.TrimEnd('\\'), Path.GetPathRoot(download)?.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
             throw new IOException("Downloads is not an accessible local folder.");
         // Rules are created with empty Roots. The real Downloads folder is resolved only when the
         // rule is selected, so a moved Downloads folder is picked up at analysis time; only its
@@ -320,10 +323,10 @@ public sealed partial class CleanerWindow : UserControl
         // "Other files" is the complement of every other download type. A file is kept only if no
         // listed pattern matches it, so every file falls into exactly one type.
         if (rule.Name != "Downloads — Other files") return true;
-        var name = System.IO.Path.GetFileName(path);
+        var name = Path.GetFileName(path);
         // The match ignores case because the final argument is true, so "PHOTO.JPG" still matches
         // "*.jpg".
-        return !DownloadTypes.Where(x => x.Label != "Other files").SelectMany(x => x.Pattern.Split('|')).Any(x => System.IO.Enumeration.FileSystemName.MatchesSimpleExpression(x, name, true));
+        return !DownloadTypes.Where(x => x.Label != "Other files").SelectMany(x => x.Pattern.Split('|')).Any(x => FileSystemName.MatchesSimpleExpression(x, name, true));
     }
 
     private void AddCoverageOptions()
