@@ -95,11 +95,10 @@ internal static class DriverUpdateService
                 {
                     // Each item is released in its own finally, even if reading its title throws.
                     offer = updates.Item(i);
-                    dynamic o = offer!;
-                    string title = (string)o.Title;
+                    string title = (string)offer.Title;
                     // A missing manufacturer or model becomes an empty string instead of dropping
                     // the row.
-                    rows.Add(new DriverOffer(title, Optional(() => o.DriverManufacturer), Optional(() => o.DriverModel)));
+                    rows.Add(new DriverOffer(title, Optional(() => offer.DriverManufacturer), Optional(() => offer.DriverModel)));
                 }
                 finally { Release(offer); }
             }
